@@ -16,6 +16,14 @@ public sealed class ProviderSessionSettleCompletionToken
     public long Sequence { get; private set; }
 }
 
+public enum ProviderSessionSettleCompletionDecision
+{
+    Ignored,
+    Pending,
+    CompletedQuiet,
+    CompletedFallback
+}
+
 /// <summary>
 /// Tracks one settle session at a time. Only the token from the latest Begin is accepted, and a
 /// session completes once, by quiet data, fallback timeout or cancel.
@@ -268,6 +276,12 @@ public sealed class ProviderSessionSettleNavigationToken
     public long Sequence { get; private set; }
 }
 
+public enum ProviderSessionSettleNavigationDecision
+{
+    Dispatch,
+    ObserveCurrentDocument
+}
+
 public sealed class ProviderSessionSettleNavigationGate
 {
     private long _sequence;
@@ -404,6 +418,20 @@ public sealed class AuthHostLoginPresentationToken
     public string Intent { get; private set; }
     public long FlowGeneration { get; private set; }
     public long Sequence { get; private set; }
+}
+
+public enum AuthHostLoginPresentationDecision
+{
+    StaleNoop,
+    InteractionRequired,
+    SessionSyncing,
+    Terminal
+}
+
+public enum AuthHostLoginPresentationSignal
+{
+    ControlledPostLoginCommitted,
+    Terminal
 }
 
 public sealed class AuthHostLoginPresentationGate
