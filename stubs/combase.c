@@ -5,6 +5,7 @@
  * machine with no verification device: the operation completes with DeviceNotPresent (1). Slots
  * the spike doesn't reach return E_NOTIMPL. Build: gcc -shared -fPIC -o stubs/libcombase.so stubs/combase.c
  */
+#include <stddef.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -35,9 +36,11 @@ static const GUID IID_IUserConsentVerifierOperation =
 
 static const char16_t verifier_class_id[] = u"Windows.Security.Credentials.UI.UserConsentVerifier";
 
-/* One object layout serves the factory and the operation; iids lists what QueryInterface answers. */
+/* One object layout serves the factory and the operation; iids lists what QueryInterface answers.
+ * The operation's IAsyncInfo is a second interface pointer, info_vtable, as in the Windows Runtime. */
 typedef struct object {
     void *const *vtable;
+    void *const *info_vtable;
     uint32_t references;
     const GUID *const *iids;
     int closed;
@@ -61,7 +64,7 @@ static HRESULT query_interface(object *self, const GUID *iid, void **result)
     for (const GUID *const *known = self->iids; *known; known++) {
         if (memcmp(*known, iid, sizeof(GUID)) == 0) {
             add_ref(self);
-            *result = self;
+            *result = *known == &IID_IAsyncInfo ? (void *)&self->info_vtable : self;
             return S_OK;
         }
     }
@@ -80,16 +83,28 @@ static object *create(void *const *vtable, const GUID *const *iids)
     return self;
 }
 
-static HRESULT operation_get_status(object *self, int32_t *status)
+static object *from_info(void *info) { return (object *)((char *)info - offsetof(object, info_vtable)); }
+
+static HRESULT info_query_interface(void *info, const GUID *iid, void **result)
 {
+    return query_interface(from_info(info), iid, result);
+}
+
+static uint32_t info_add_ref(void *info) { return add_ref(from_info(info)); }
+
+static uint32_t info_release(void *info) { return release(from_info(info)); }
+
+static HRESULT operation_get_status(void *info, int32_t *status)
+{
+    object *self = from_info(info);
     if (self->closed) return E_ILLEGAL_METHOD_CALL;
     *status = ASYNC_COMPLETED;
     return S_OK;
 }
 
-static HRESULT operation_close(object *self)
+static HRESULT operation_close(void *info)
 {
-    self->closed = 1;
+    from_info(info)->closed = 1;
     return S_OK;
 }
 
@@ -100,12 +115,17 @@ static HRESULT operation_get_results(object *self, int32_t *value)
     return S_OK;
 }
 
-/* IUnknown, IInspectable (3), IAsyncInfo (GetId, GetStatus, GetErrorCode, Cancel, Close), GetResults. */
+/* IUnknown, IInspectable (3), put_Completed, get_Completed, GetResults. */
 static void *const operation_vtable[] = {
     query_interface, add_ref, release,
     not_implemented, not_implemented, not_implemented,
+    not_implemented, not_implemented, operation_get_results,
+};
+/* IUnknown, IInspectable (3), GetId, GetStatus, GetErrorCode, Cancel, Close. */
+static void *const operation_info_vtable[] = {
+    info_query_interface, info_add_ref, info_release,
+    not_implemented, not_implemented, not_implemented,
     not_implemented, operation_get_status, not_implemented, not_implemented, operation_close,
-    operation_get_results,
 };
 static const GUID *const operation_iids[] = {
     &IID_IUnknown, &IID_IAsyncInfo, &IID_IUserConsentVerifierOperation, NULL};
@@ -115,6 +135,7 @@ static HRESULT factory_check_availability_async(object *self, void **operation)
     (void)self;
     object *created = create(operation_vtable, operation_iids);
     if (!created) return E_OUTOFMEMORY;
+    created->info_vtable = operation_info_vtable;
     created->result = DEVICE_NOT_PRESENT;
     *operation = created;
     return S_OK;

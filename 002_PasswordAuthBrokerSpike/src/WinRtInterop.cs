@@ -137,23 +137,15 @@ internal interface IUserConsentVerifierOperation
     int GetTrustLevel(out int trustLevel);
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetId(out uint id);
+    int SetCompleted(nint handler);
 
     [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetStatus(out AsyncStatus status);
-
-    [MethodImpl(MethodImplOptions.PreserveSig)]
-    int GetErrorCode(out int errorCode);
-
-    [MethodImpl(MethodImplOptions.PreserveSig)]
-    int Cancel();
-
-    [MethodImpl(MethodImplOptions.PreserveSig)]
-    int Close();
+    int GetCompleted(out nint handler);
 
     /// <summary>
-    /// GetResults follows the IAsyncInfo-shaped slots in the vtable. It should only be read once
-    /// GetStatus reports Completed.
+    /// GetResults follows the Completed handler accessors in the vtable; the status slots belong to
+    /// IAsyncInfo, a separate interface of the operation. It should only be read once
+    /// IAsyncInfo.GetStatus reports Completed.
     /// </summary>
     [MethodImpl(MethodImplOptions.PreserveSig)]
     int GetResults(out int value);
