@@ -13,7 +13,7 @@ public class PasswordAuthBrokerSpikeTests
         var root = output.Parent.Parent.Parent.Parent.Parent.FullName;
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(
-            root, "002_PasswordAuthBrokerSpike", "bin", output.Parent.Name, "net48", "PasswordAuthBrokerSpike.exe"));
+            root, "PasswordAuthBrokerSpike", "bin", output.Parent.Name, "net48", "PasswordAuthBrokerSpike.exe"));
         start.ArgumentList.Add("Verify to continue");
         start.Environment["LD_LIBRARY_PATH"] = Path.Combine(root, "stubs");
 
