@@ -329,18 +329,18 @@ public sealed class ProviderSessionSettleNavigationGate
         }
         string currentOrigin;
         string destinationOrigin;
-        string frozenOrigin;
+        string canonicalSettleOrigin;
         if (!TryCanonicalHttpsOrigin(
                 currentDocumentUrl, out currentOrigin) ||
             !TryCanonicalHttpsOrigin(
                 frozenDestinationUrl, out destinationOrigin) ||
-            !TryCanonicalHttpsOrigin(settleOrigin, out frozenOrigin))
+            !TryCanonicalHttpsOrigin(settleOrigin, out canonicalSettleOrigin))
         {
             return ProviderSessionSettleNavigationDecision.Dispatch;
         }
         // All three origins must be identical; path and query play no part.
         return String.Equals(currentOrigin, destinationOrigin, StringComparison.Ordinal) &&
-               String.Equals(destinationOrigin, frozenOrigin, StringComparison.Ordinal)
+               String.Equals(destinationOrigin, canonicalSettleOrigin, StringComparison.Ordinal)
             ? ProviderSessionSettleNavigationDecision.ObserveCurrentDocument
             : ProviderSessionSettleNavigationDecision.Dispatch;
     }
